@@ -1,0 +1,142 @@
+using LandeRen.Foundation.Common;
+using LandeRen.Foundation.Common.UserMgnt.DTO;
+using LandeRen.Foundation.Common.Web.Jwt;
+using LandeRen.Foundation.Crypto.JWT;
+using LandeRen.Foundation.Security.DataProtect.Windows;
+using LandeRen.Foundation.Security.JWT;
+using LandeRen.Foundation.Web;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Versioning;
+using System.Security.Cryptography;
+using Xunit;
+
+[assembly: SupportedOSPlatform("windows")]
+
+namespace LandeRen.Foundation.Security.Tests
+{
+    public class ComponentAuthServiceTests
+    {
+        private class ServiceType : IServiceType
+        {
+            public ServiceType(String appName) { AppName = appName; }
+            public String AppName { get; private set; }
+        }
+
+        /// <summary>
+        /// A second configuration, through the protected constructor, beside the process's service.
+        /// </summary>
+        private class OtherService : ComponentAuthService
+        {
+            public OtherService(IServiceType type, PropertyLoader loader) : base(type, loader) { }
+        }
+
+        private static readonly IServiceType Orders = new ServiceType("Orders");
+        private static readonly IServiceType Billing = new ServiceType("Billing");
+        private static readonly String SecretDirectory = NewDirectory(new DataProtectionWindows().Protect(RandomNumberGenerator.GetBytes(32)));
+        private static readonly SOLRAZOUserAuthDetails Alice = new SOLRAZOUserAuthDetails { tenantId = "acme", username = "alice" };
+        private static Exception refusalBeforeServiceType;
+
+        // The process's service, built once whichever test runs first, as a service would build it.
+        private static readonly Lazy<ComponentAuthService> Service = new Lazy<ComponentAuthService>(() =>
+        {
+            AllServiceTypes.KnownTypes.Add(Orders);
+            AllServiceTypes.KnownTypes.Add(Billing);
+            refusalBeforeServiceType = Record.Exception(() => ComponentAuthService.GetInstance());
+            return ComponentAuthService.GetInstance(Orders, Loader(SecretDirectory));
+        });
+
+        private static String NewDirectory(params byte[][] files)
+        {
+            String dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            for (int i = 0; i < files.Length; i++)
+            {
+                File.WriteAllBytes(Path.Combine(dir, "secret" + i), files[i]);
+            }
+            return dir;
+        }
+
+        private static PropertyLoader Loader(String secretDirectory, String maxAgeMilliseconds = null)
+        {
+            return new PropertyLoader(new Dictionary<String, String>
+            {
+                [AbstractAuthService.JWE_DEPLOYMENT_SECRETS_DIRECTORY_PATH] = secretDirectory,
+                ["jwt.token.max.age"] = maxAgeMilliseconds
+            });
+        }
+
+        [Fact]
+        public void GetInstanceBuildsOneServiceForTheFirstServiceType()
+        {
+            ComponentAuthService service = Service.Value;
+
+            Assert.Contains("cannot be built yet", Assert.IsType<FoundationException>(refusalBeforeServiceType).Message);
+            Assert.Same(service, ComponentAuthService.GetInstance());
+            Assert.Same(service, ComponentAuthService.GetInstance(Orders));
+            Assert.Contains("already been built using Orders", Assert.Throws<FoundationException>(() => ComponentAuthService.GetInstance(Billing)).Message);
+        }
+
+        [Fact]
+        public void SetUpRefusesMissingEmptyAndUnreadableSecrets()
+        {
+            String missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+
+            Assert.Contains("was not found", Assert.Throws<FoundationException>(() => new OtherService(Orders, Loader(missing))).Message);
+            Assert.Contains("directory is empty", Assert.Throws<FoundationException>(() => new OtherService(Orders, Loader(NewDirectory()))).Message);
+            FoundationException unreadable = Assert.Throws<FoundationException>(() => new OtherService(Orders, Loader(NewDirectory(new byte[] { 1, 2, 3 }))));
+            Assert.Contains("Error creating initial JWE Keys", unreadable.Message);
+            Assert.Equal(JWTHRESULT.DERIVATION_ERROR, Assert.IsType<JWTException>(unreadable.InnerException).ErrorCode);
+        }
+
+        [Fact]
+        public void GenerateTokenGivesAFivePartJweFromThisServiceToTheAudience()
+        {
+            String token = Service.Value.GenerateToken(Orders);
+
+            Assert.Equal(5, token.Split('.').Length);
+            TokenDetails details = Service.Value.ValidateToken(token);
+            Assert.Same(Orders, details.Issuer);
+            Assert.Null(details.SOLRAZOUserAuthDetails);
+            Assert.Equal("[Orders@GLOBAL]", details.ClaimSet.aud);
+            Assert.Equal(180, details.ClaimSet.exp - details.ClaimSet.iat);
+        }
+
+        [Fact]
+        public void GenerateAuthorizationHeaderGivesABearerTokenOfSingleUse()
+        {
+            String header = Service.Value.GenerateAuthorizationHeader(Orders, Alice);
+
+            Assert.StartsWith("Bearer ", header);
+            Assert.Equal(Alice, Service.Value.ValidateToken(header).SOLRAZOUserAuthDetails);
+            Assert.Throws<OneTimeUseTokenAlreadyUsedException>(() => Service.Value.ValidateToken(header.Substring("Bearer ".Length)));
+        }
+
+        [Fact]
+        public void ValidateTokenGivesTheIssuerUserClaimsAndExpiration()
+        {
+            String token = new OtherService(Billing, Loader(SecretDirectory)).GenerateToken(Orders, Alice);
+
+            TokenDetails details = Service.Value.ValidateToken(token);
+
+            Assert.Same(Billing, details.Issuer);
+            Assert.Equal(Alice, details.SOLRAZOUserAuthDetails);
+            Assert.Equal("[Billing@GLOBAL]", details.ClaimSet.iss);
+            Assert.NotNull(((ComponentAuthService.CATClaims)details.ClaimSet).ComponentAuthVersionID);
+            Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(details.ClaimSet.exp.Value).DateTime, details.Expiration);
+        }
+
+        [Fact]
+        public void ReplayCacheFindsATokenOnlyOnceAdded()
+        {
+            JwtTokenReplayCache cache = new JwtTokenReplayCache();
+            String token = Guid.NewGuid().ToString();
+
+            Assert.False(cache.TryFind(token));
+            Assert.True(cache.TryAdd(token, DateTime.UtcNow.AddMinutes(1)));
+            Assert.True(cache.TryFind(token));
+            Assert.False(cache.TryAdd(token, DateTime.UtcNow.AddMinutes(1)));
+            Assert.False(cache.TryAdd("", DateTime.UtcNow.AddMinutes(1)));
+        }
+    }
+}
