@@ -29,6 +29,8 @@ namespace LandeRen.Foundation.Security.Tests
         /// </summary>
         private class OtherService : ComponentAuthService
         {
+            public static readonly String Version = COMPONENT_AUTH_TOKEN_SUPPORTED_VERSIONS[0];
+
             public OtherService(IServiceType type, PropertyLoader loader) : base(type, loader) { }
         }
 
@@ -64,6 +66,16 @@ namespace LandeRen.Foundation.Security.Tests
                 [AbstractAuthService.JWE_DEPLOYMENT_SECRETS_DIRECTORY_PATH] = secretDirectory,
                 ["jwt.token.max.age"] = maxAgeMilliseconds
             });
+        }
+
+        /// <summary>
+        /// A token from Orders to Orders that the library's generator makes with another lifetime or version.
+        /// </summary>
+        private static String TokenFromOrders(long lifetimeSeconds, String version)
+        {
+            JWTIdentity orders = new JWTIdentity.Identity(new ServiceId("Orders"), Orders, TenantId.GLOBAL);
+            JWTContext context = new JWTContext(orders, new Uri(SecretDirectory), null, lifetimeSeconds, false, null, null, null);
+            return new JWTLib(context, new DataProtectionWindows()).JweToken(new ComponentAuthService.CATClaims { ComponentAuthVersionID = version }, orders);
         }
 
         [Fact]
@@ -124,6 +136,65 @@ namespace LandeRen.Foundation.Security.Tests
             Assert.Equal("[Billing@GLOBAL]", details.ClaimSet.iss);
             Assert.NotNull(((ComponentAuthService.CATClaims)details.ClaimSet).ComponentAuthVersionID);
             Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(details.ClaimSet.exp.Value).DateTime, details.Expiration);
+        }
+
+        [Fact]
+        public void ValidateTokenRefusesWhatIsNotACompactJweOfThisLibrary()
+        {
+            String otherAlgorithm = Jose.JWT.Encode("{}", new byte[32], Jose.JweAlgorithm.DIR, Jose.JweEncryption.A256GCM);
+
+            Assert.Contains("null or empty", Assert.Throws<InvalidTokenClaimsException>(() => Service.Value.ValidateToken(" ")).Message);
+            Assert.Contains("normal JWS token", Assert.Throws<JWTException>(() => Service.Value.ValidateToken("eyJhbGciOiJIUzI1NiJ9.e30.c2ln")).Message);
+            Assert.Contains("legacy JWT Library", Assert.Throws<JWTException>(() => Service.Value.ValidateToken(new String('x', 300))).Message);
+            Assert.Throws<InvalidTokenTypeException>(() => Service.Value.ValidateToken(otherAlgorithm));
+        }
+
+        [Fact]
+        public void ValidateTokenRefusesATokenUnderAnotherSecretOrAltered()
+        {
+            String otherSecret = NewDirectory(new DataProtectionWindows().Protect(RandomNumberGenerator.GetBytes(32)));
+            String foreign = new OtherService(Billing, Loader(otherSecret)).GenerateToken(Orders);
+            String[] parts = Service.Value.GenerateToken(Orders).Split('.');
+            parts[3] = (parts[3][0] == 'A' ? "B" : "A") + parts[3].Substring(1);
+
+            JWTException refused = Assert.Throws<JWTException>(() => Service.Value.ValidateToken(foreign));
+            Assert.Equal(JWTHRESULT.ENCRYPTION_ERROR, refused.ErrorCode);
+            Assert.Contains("not cryptographically valid", refused.Message);
+            JWTException altered = Assert.Throws<JWTException>(() => Service.Value.ValidateToken(String.Join(".", parts)));
+            Assert.Equal(JWTHRESULT.JWT_VALIDATION_ERROR, altered.ErrorCode);
+            Assert.Contains("not cryptographically valid", altered.Message);
+        }
+
+        [Fact]
+        public void ValidateTokenRefusesAnotherAudienceAndAnUnknownIssuer()
+        {
+            String forBilling = Service.Value.GenerateToken(Billing);
+            String fromStranger = new OtherService(new ServiceType("Stranger"), Loader(SecretDirectory)).GenerateToken(Orders);
+
+            Assert.Contains("invalid claims", Assert.Throws<InvalidTokenClaimsException>(() => Service.Value.ValidateToken(forBilling)).Message);
+            Assert.Contains("invalid claims", Assert.Throws<InvalidTokenClaimsException>(() => Service.Value.ValidateToken(fromStranger)).Message);
+        }
+
+        [Fact]
+        public void ValidateTokenRefusesExpiredOverlongAndUnversionedTokens()
+        {
+            String expired = TokenFromOrders(-1, OtherService.Version);
+            String unversioned = TokenFromOrders(JWTLib.DEFAULT_TOKEN_LIFETIME_SECONDS, "another version");
+            ComponentAuthService oneMinuteMaxAge = new OtherService(Orders, Loader(SecretDirectory, "60000"));
+
+            Assert.Throws<ExpiredTokenException>(() => Service.Value.ValidateToken(expired));
+            Assert.Contains("version is not supported", Assert.Throws<InvalidTokenTypeException>(() => Service.Value.ValidateToken(unversioned)).Message);
+            Assert.Contains("valid expiration time", Assert.Throws<InvalidTokenClaimsException>(() => oneMinuteMaxAge.ValidateToken(Service.Value.GenerateToken(Orders))).Message);
+        }
+
+        [Fact]
+        public void ValidateTokenRefusesPartialUserDetails()
+        {
+            String partial = Service.Value.GenerateToken(Orders, new SOLRAZOUserAuthDetails { username = "alice" });
+            String empty = Service.Value.GenerateToken(Orders, new SOLRAZOUserAuthDetails());
+
+            Assert.Contains("user details are not valid", Assert.Throws<InvalidTokenClaimsException>(() => Service.Value.ValidateToken(partial)).Message);
+            Assert.Null(Service.Value.ValidateToken(empty).SOLRAZOUserAuthDetails);
         }
 
         [Fact]
