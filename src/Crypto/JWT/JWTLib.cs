@@ -62,7 +62,6 @@ namespace LandeRen.Foundation.Crypto.JWT
             }
 
             IDictionary<String, object> header;
-            T claims;
             try
             {
                 header = Jose.JWT.Headers(token);
@@ -79,6 +78,7 @@ namespace LandeRen.Foundation.Crypto.JWT
             }
 
             String payload = Decrypt(token, hspToken ? hspKeys : keys);
+            T claims;
             try
             {
                 claims = Jose.JWT.DefaultSettings.JsonMapper.Parse<T>(payload);
