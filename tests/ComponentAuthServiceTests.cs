@@ -43,11 +43,16 @@ namespace LandeRen.Foundation.Security.Tests
         // The process's service, built once whichever test runs first, as a service would build it.
         private static readonly Lazy<ComponentAuthService> Service = new Lazy<ComponentAuthService>(() =>
         {
-            AllServiceTypes.KnownTypes.Add(Orders);
-            AllServiceTypes.KnownTypes.Add(Billing);
             refusalBeforeServiceType = Record.Exception(() => ComponentAuthService.GetInstance());
             return ComponentAuthService.GetInstance(Orders, Loader(SecretDirectory));
         });
+
+        // Every service, whichever test builds it first, knows both types as its issuers.
+        static ComponentAuthServiceTests()
+        {
+            AllServiceTypes.KnownTypes.Add(Orders);
+            AllServiceTypes.KnownTypes.Add(Billing);
+        }
 
         private static String NewDirectory(params byte[][] files)
         {
