@@ -8,8 +8,11 @@ using LandeRen.Foundation.Web;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.Versioning;
 using System.Security.Cryptography;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 [assembly: SupportedOSPlatform("windows")]
@@ -127,6 +130,22 @@ namespace LandeRen.Foundation.Security.Tests
             Assert.StartsWith("Bearer ", header);
             Assert.Equal(Alice, Service.Value.ValidateToken(header).SOLRAZOUserAuthDetails);
             Assert.Throws<OneTimeUseTokenAlreadyUsedException>(() => Service.Value.ValidateToken(header.Substring("Bearer ".Length)));
+
+            // Two callers that present the same tokens at the same moment: each token is accepted once.
+            String[] tokens = Enumerable.Range(0, 200).Select(i => Service.Value.GenerateToken(Orders)).ToArray();
+            int accepted = 0;
+            using Barrier together = new Barrier(2);
+            Action caller = () =>
+            {
+                foreach (String token in tokens)
+                {
+                    together.SignalAndWait();
+                    try { Service.Value.ValidateToken(token); Interlocked.Increment(ref accepted); }
+                    catch (OneTimeUseTokenAlreadyUsedException) { }
+                }
+            };
+            Task.WaitAll(Task.Run(caller), Task.Run(caller));
+            Assert.Equal(tokens.Length, accepted);
         }
 
         [Fact]

@@ -288,8 +288,12 @@ namespace LandeRen.Foundation.Security.JWT
                 throw new OneTimeUseTokenAlreadyUsedException();
             }
 
-            // Save/cache the token for one time use verification
-            tokenReplayCache.TryAdd(theToken, tokenExpireTime.AddMinutes(1).UtcDateTime);
+            // Save/cache the token for one time use verification. The add is atomic and fails when a
+            // concurrent request added the same token after the lookup above.
+            if (!tokenReplayCache.TryAdd(theToken, tokenExpireTime.AddMinutes(1).UtcDateTime))
+            {
+                throw new OneTimeUseTokenAlreadyUsedException();
+            }
         }
 
         #endregion
