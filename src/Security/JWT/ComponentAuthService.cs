@@ -241,9 +241,9 @@ namespace LandeRen.Foundation.Security.JWT
                 CATClaims claims = Validate<CATClaims>(validToken);
 
                 // Adjust max token age for client and server clock variance
-                long? issueTime = claims.exp - claims.iat;
+                long? tokenLifetime = claims.exp - claims.iat;
                 long maxTokenAge = getMaxAllowedTokenAgeSeconds();
-                if (issueTime > maxTokenAge)
+                if (tokenLifetime > maxTokenAge)
                 {
                     throw new InvalidTokenClaimsException("The token does not have a valid expiration time");
                 }
