@@ -51,7 +51,7 @@ namespace LandeRen.Foundation.Crypto.JWT
             claims.aud = audience.ToString();
             claims.iat = now;
             claims.exp = now + (context.TokenLifetimeSeconds ?? DEFAULT_TOKEN_LIFETIME_SECONDS);
-            return Jose.JWT.Encode((object)claims, keys[0], JweAlgorithm.A256KW, JweEncryption.A256GCM, context.Compress ? JweCompression.DEF : null);
+            return Jose.JWT.Encode(claims, keys[0], JweAlgorithm.A256KW, JweEncryption.A256GCM, context.Compress ? JweCompression.DEF : null);
         }
 
         public T Validate<T>(String token, bool ignoreExpiration, bool hspToken) where T : JWTClaims
