@@ -119,7 +119,7 @@ namespace LandeRen.Foundation.Security.Tests
             Assert.Same(Orders, details.Issuer);
             Assert.Null(details.SOLRAZOUserAuthDetails);
             Assert.Equal("[Orders@GLOBAL]", details.ClaimSet.aud);
-            Assert.Equal(180, details.ClaimSet.exp - details.ClaimSet.iat);
+            Assert.Equal(JWTLib.DEFAULT_TOKEN_LIFETIME_SECONDS, details.ClaimSet.exp - details.ClaimSet.iat);
         }
 
         [Fact]
